@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Ashita4Launcher
+{
+    public partial class App : Application
+    {
+    }
+}
