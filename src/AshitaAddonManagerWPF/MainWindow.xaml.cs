@@ -49,6 +49,12 @@ namespace AshitaAddonManagerWPF
             LoadPlugins();
         }
 
+        private void btnLaunch_Click(object sender, RoutedEventArgs e)
+        {
+            UpdateDalamudIni(txtUsername.Text, txtPassword.Password);
+            RunAshitaCli();
+        }
+
         private void btnEnableAddon_Click(object sender, RoutedEventArgs e)
         {
             if (listBoxAddons.SelectedItem != null)
@@ -199,9 +205,9 @@ namespace AshitaAddonManagerWPF
             {
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = @"C:\Ashita4\Ashita-cli.exe",
+                    FileName = secondProgramPath + "\\Ashita-cli.exe",
                     Arguments = "dalamund.ini",
-                    WorkingDirectory = @"C:\Ashita4"
+                    WorkingDirectory = secondProgramPath
                 });
             }
             catch (Exception ex)
