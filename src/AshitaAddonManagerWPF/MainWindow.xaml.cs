@@ -92,6 +92,13 @@ namespace AshitaAddonManagerWPF
             MessageBox.Show("Addons saved.");
         }
 
+        private void btnInstallAddon_Click(object sender, RoutedEventArgs e)
+        {
+            // Each addon is a repository and lands in its own folder, named as the repository.
+            OpenInstallProgressWindow(txtAddonUrl.Text, AddonsFolderPath + Path.GetFileName(txtAddonUrl.Text));
+            LoadAddons();
+        }
+
         private void btnEnablePlugin_Click(object sender, RoutedEventArgs e)
         {
             if (listBoxPlugins.SelectedItem != null)
@@ -123,6 +130,12 @@ namespace AshitaAddonManagerWPF
         {
             UpdateDefaultTxt();
             MessageBox.Show("Plugins saved.");
+        }
+
+        private void btnInstallPlugin_Click(object sender, RoutedEventArgs e)
+        {
+            OpenInstallProgressWindowForFile(txtPluginUrl.Text, PluginsFolderPath);
+            LoadPlugins();
         }
 
         private void OpenGameGraphics_Click(object sender, RoutedEventArgs e)
