@@ -87,15 +87,16 @@ namespace Ashita4Launcher
         private void SaveSettings(object sender, RoutedEventArgs e)
         {
             string filePath = dalamundIniPath ?? "";
-            UpdateIniFile(filePath);
-            MessageBox.Show("Settings Saved!");
+            if (UpdateIniFile(filePath))
+                MessageBox.Show("Settings Saved!");
         }
 
         /// <summary>
         /// Only keys already present in the file are rewritten, and a missing key is never added.
-        /// Text box contents are written as typed, without checks.
+        /// Text box contents are written as typed, without checks. Returns false when the file could
+        /// not be read or written.
         /// </summary>
-        private void UpdateIniFile(string filePath)
+        private bool UpdateIniFile(string filePath)
         {
             try
             {
@@ -129,10 +130,12 @@ namespace Ashita4Launcher
                         lines[i] = "0018 = " + cmbTextureCompression.SelectedIndex.ToString();
                 }
                 File.WriteAllLines(filePath, lines);
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Failed to save settings to " + filePath + ": " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 

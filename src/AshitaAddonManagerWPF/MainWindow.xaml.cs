@@ -31,8 +31,8 @@ namespace AshitaAddonManagerWPF
 
         private string appDirectory = AppDomain.CurrentDomain.BaseDirectory;
         /// <summary>
-        /// Both sets start empty at each launch and change only through the Enable and Disable
-        /// buttons. UpdateDefaultTxt writes exactly their contents.
+        /// Both sets are filled from the load block of default.txt at each launch and then change
+        /// only through the Enable and Disable buttons. UpdateDefaultTxt writes exactly their contents.
         /// </summary>
         private HashSet<string> enabledAddons = new HashSet<string>();
         private HashSet<string> enabledPlugins = new HashSet<string>();
@@ -45,6 +45,7 @@ namespace AshitaAddonManagerWPF
         public MainWindow()
         {
             InitializeComponent();
+            LoadEnabledFromDefaultTxt();
             LoadAddons();
             LoadPlugins();
         }
@@ -88,8 +89,8 @@ namespace AshitaAddonManagerWPF
 
         private void btnSaveAddon_Click(object sender, RoutedEventArgs e)
         {
-            UpdateDefaultTxt();
-            MessageBox.Show("Addons saved.");
+            if (UpdateDefaultTxt())
+                MessageBox.Show("Addons saved.");
         }
 
         private void btnInstallAddon_Click(object sender, RoutedEventArgs e)
@@ -128,8 +129,8 @@ namespace AshitaAddonManagerWPF
 
         private void btnSavePlugin_Click(object sender, RoutedEventArgs e)
         {
-            UpdateDefaultTxt();
-            MessageBox.Show("Plugins saved.");
+            if (UpdateDefaultTxt())
+                MessageBox.Show("Plugins saved.");
         }
 
         private void btnInstallPlugin_Click(object sender, RoutedEventArgs e)
@@ -188,6 +189,27 @@ namespace AshitaAddonManagerWPF
         }
 
         /// <summary>
+        /// Reads the "/addon load" and "/load" lines of the block that UpdateDefaultTxt rewrites,
+        /// so entries already enabled in default.txt are kept.
+        /// </summary>
+        private void LoadEnabledFromDefaultTxt()
+        {
+            if (!File.Exists(DefaultTxtPath)) return;
+
+            var lines = File.ReadAllLines(DefaultTxtPath);
+            int headerIndex = Array.FindIndex(lines, line => line.Trim().Contains("Load Plugins and Addons") && line.Trim().StartsWith("#"));
+            if (headerIndex == -1) return;
+
+            for (int i = headerIndex + 4; i < lines.Length; i++)
+            {
+                if (lines[i].StartsWith("/addon load "))
+                    enabledAddons.Add(lines[i].Substring("/addon load ".Length).Trim());
+                else if (lines[i].StartsWith("/load "))
+                    enabledPlugins.Add(lines[i].Substring("/load ".Length).Trim());
+            }
+        }
+
+        /// <summary>
         /// Replaces only the first line that starts with "command =" and writes every other line
         /// back unchanged. With no such line, the file is rewritten as read.
         /// </summary>
@@ -232,9 +254,10 @@ namespace AshitaAddonManagerWPF
         /// <summary>
         /// Rebuilds the load block in default.txt from the two sets. Every "/addon load" and
         /// "/load" line from the insertion point to the end of the file is removed, then addons and
-        /// then plugins are inserted there.
+        /// then plugins are inserted there. Returns false, writing nothing, when the section header
+        /// is not found.
         /// </summary>
-        private void UpdateDefaultTxt()
+        private bool UpdateDefaultTxt()
         {
             var lines = new List<string>();
             bool sectionFound = false;
@@ -252,8 +275,8 @@ namespace AshitaAddonManagerWPF
                     sectionFound = true;
                     // The block starts four lines below the section header, leaving the header and
                     // the next three lines in place. A header at index 10 puts the first load line
-                    // at index 14.
-                    insertIndex = i + 4;
+                    // at index 14; a header among the last three lines puts the block at the end.
+                    insertIndex = Math.Min(i + 4, lines.Count);
                     break;
                 }
             }
@@ -286,16 +309,17 @@ namespace AshitaAddonManagerWPF
             else
             {
                 MessageBox.Show("Unable to find the '# Load Plugins and Addons' section in default.txt.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
 
-            // This runs even when the header was not found, rewriting the lines as they were read.
             File.WriteAllLines(DefaultTxtPath, lines);
+            return true;
         }
 
         /// <summary>
         /// Steps run in order: the archive is extracted over the install folder, then ROM\0\0.dat
-        /// is removed, then pol.exe is offered for a file check. A failed delete returns before the
-        /// check is offered, but a missing file does not.
+        /// is removed, then pol.exe is offered for a file check. A failed extraction or delete
+        /// returns before the next step, but a missing file does not.
         /// </summary>
         private void FixFinalFantasyXI(string zipFilePath)
         {
@@ -316,9 +340,9 @@ namespace AshitaAddonManagerWPF
                 return;
             }
 
-            // ExtractZipFile reports its own errors and returns nothing, so the steps below run
-            // even after a failed extraction.
-            ExtractZipFile(zipFilePath, installFolder);
+            // ExtractZipFile reports its own errors, and a failed extraction stops here before
+            // 0.dat is removed.
+            if (!ExtractZipFile(zipFilePath, installFolder)) return;
             string fileToDelete = Path.Combine(installFolder, "ROM", "0", "0.dat");
             if (File.Exists(fileToDelete))
             {
@@ -453,7 +477,7 @@ namespace AshitaAddonManagerWPF
             return null;
         }
 
-        private void ExtractZipFile(string zipFile, string extractTo)
+        private bool ExtractZipFile(string zipFile, string extractTo)
         {
             try
             {
@@ -466,10 +490,12 @@ namespace AshitaAddonManagerWPF
                 // the archive's files replace the installed ones.
                 ZipFile.ExtractToDirectory(zipFile, extractTo, true);
                 MessageBox.Show("Files have been extracted and replaced.");
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show("An error occurred while extracting the ZIP file: " + ex.Message);
+                return false;
             }
         }
 
@@ -487,7 +513,7 @@ namespace AshitaAddonManagerWPF
 
         private void btnFixFFXI_Click(object sender, RoutedEventArgs e)
         {
-            string zipFilePath = @"D:\Data\Users\valsatec\Downloads\FFXI-Patch.zip";
+            string zipFilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads\\FFXI-Patch.zip";
             FixFinalFantasyXI(zipFilePath);
         }
 
