@@ -11,9 +11,9 @@ namespace Ashita4Launcher
         /// Same layout rule as MainWindow: the Ashita4 folder sits one level above the launcher's
         /// base directory.
         /// </summary>
-        private DirectoryInfo directoryInfo => Directory.GetParent(appDirectory)?.Parent;
-        private string secondProgramPath => $"{directoryInfo}\\Ashita4";
-        private string dalamundIniPath => secondProgramPath + "\\config\\boot\\dalamund.ini";
+        private DirectoryInfo appParentDirectory => Directory.GetParent(appDirectory)?.Parent;
+        private string ashita4FolderPath => $"{appParentDirectory}\\Ashita4";
+        private string dalamundIniPath => ashita4FolderPath + "\\config\\boot\\dalamund.ini";
 
         private string appDirectory = AppDomain.CurrentDomain.BaseDirectory;
 

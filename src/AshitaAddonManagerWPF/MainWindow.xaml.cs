@@ -18,16 +18,16 @@ namespace AshitaAddonManagerWPF
         /// one level. For example, "C:\Games\Launcher\bin\" gives "C:\Games\Launcher", so the
         /// Ashita4 folder is looked for beside the launcher's folder.
         /// </summary>
-        private DirectoryInfo directoryInfo => Directory.GetParent(appDirectory)?.Parent;
+        private DirectoryInfo appParentDirectory => Directory.GetParent(appDirectory)?.Parent;
         /// <summary>
         /// If the climb yields null, interpolation inserts an empty string and the path becomes
         /// "\Ashita4" on the current drive.
         /// </summary>
-        private string secondProgramPath => $"{directoryInfo}\\Ashita4";
-        private string dalamundIniPath => secondProgramPath + "\\config\\boot\\dalamund.ini";
-        private string AddonsFolderPath => secondProgramPath + "\\addons\\";
-        private string PluginsFolderPath => secondProgramPath + "\\plugins\\";
-        private string DefaultTxtPath => secondProgramPath + "\\scripts\\default.txt";
+        private string ashita4FolderPath => $"{appParentDirectory}\\Ashita4";
+        private string dalamundIniPath => ashita4FolderPath + "\\config\\boot\\dalamund.ini";
+        private string AddonsFolderPath => ashita4FolderPath + "\\addons\\";
+        private string PluginsFolderPath => ashita4FolderPath + "\\plugins\\";
+        private string DefaultTxtPath => ashita4FolderPath + "\\scripts\\default.txt";
 
         private string appDirectory = AppDomain.CurrentDomain.BaseDirectory;
         /// <summary>
@@ -240,9 +240,9 @@ namespace AshitaAddonManagerWPF
             {
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = secondProgramPath + "\\Ashita-cli.exe",
+                    FileName = ashita4FolderPath + "\\Ashita-cli.exe",
                     Arguments = "dalamund.ini",
-                    WorkingDirectory = secondProgramPath
+                    WorkingDirectory = ashita4FolderPath
                 });
             }
             catch (Exception ex)
