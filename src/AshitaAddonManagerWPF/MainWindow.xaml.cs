@@ -52,7 +52,7 @@ namespace AshitaAddonManagerWPF
 
         private void btnLaunch_Click(object sender, RoutedEventArgs e)
         {
-            UpdateDalamudIni(txtUsername.Text, txtPassword.Password);
+            UpdateDalamundIni(txtUsername.Text, txtPassword.Password);
             RunAshitaCli();
         }
 
@@ -213,7 +213,7 @@ namespace AshitaAddonManagerWPF
         /// Replaces only the first line that starts with "command =" and writes every other line
         /// back unchanged. With no such line, the file is rewritten as read.
         /// </summary>
-        private void UpdateDalamudIni(string username, string password)
+        private void UpdateDalamundIni(string username, string password)
         {
             try
             {
