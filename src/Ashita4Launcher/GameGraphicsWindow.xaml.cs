@@ -23,7 +23,7 @@ namespace Ashita4Launcher
             // Defaults go in first, so any key missing from dalamund.ini keeps its default and
             // keys that are present override it.
             LoadDefaultSettings();
-            LoadIniSettings(dalamundIniPath ?? "");
+            LoadIniSettings(dalamundIniPath);
         }
 
         private void LoadDefaultSettings()
@@ -86,8 +86,7 @@ namespace Ashita4Launcher
 
         private void SaveSettings(object sender, RoutedEventArgs e)
         {
-            string filePath = dalamundIniPath ?? "";
-            if (UpdateIniFile(filePath))
+            if (UpdateIniFile(dalamundIniPath))
                 MessageBox.Show("Settings Saved!");
         }
 

@@ -461,7 +461,7 @@ namespace AshitaAddonManagerWPF
             try
             {
                 // Always reads the 32-bit view of HKLM, whatever the bitness of this process.
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry32))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                 using (RegistryKey key = baseKey.OpenSubKey(registryKeyPath))
                 {
                     if (key != null)
